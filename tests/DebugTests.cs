@@ -65,6 +65,7 @@ namespace J_Tests
             Assert.Contains("): printed", printAfter("debug -subsystem -on ConsoleTest"));
             Assert.DoesNotContain("printed", printAfter("debug -subsystem -off ConsoleTest"));
             Assert.Contains("): printed", printAfter("debug -all -on"));
+            Assert.DoesNotContain("printed", printAfter("debug -all -off"));
         }
 
         [Fact]

@@ -102,6 +102,7 @@ namespace J_Debug
                         else if (command[2] == "-off")
                         {
                             DebugEnabled = false;
+                            PrintAllDebug = false;
                         }
                     }
                 }
