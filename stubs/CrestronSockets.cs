@@ -125,8 +125,13 @@ namespace Crestron.SimplSharp.CrestronSockets
         {
             Socket socket = Interlocked.Exchange(ref _socket, null);
             _status = SocketStatus.SOCKET_STATUS_NO_CONNECT;
-            if (null != socket)
+            if (null != socket) {
+                try {
+                    socket.Shutdown(SocketShutdown.Both);
+                } catch (SocketException) {
+                }
                 socket.Dispose();
+            }
             return SocketErrorCodes.SOCKET_OK;
         }
 
