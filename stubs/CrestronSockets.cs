@@ -96,8 +96,11 @@ namespace Crestron.SimplSharp.CrestronSockets
 
         public SocketErrorCodes SendData(byte[] dataToSend, int lengthToSend)
         {
+            Socket socket = _socket;
+            if (null == socket)
+                return SocketErrorCodes.SOCKET_NOT_CONNECTED;
             try {
-                _socket.Send(dataToSend, 0, lengthToSend, SocketFlags.None);
+                socket.Send(dataToSend, 0, lengthToSend, SocketFlags.None);
                 return SocketErrorCodes.SOCKET_OK;
             } catch (Exception) {
                 return SocketErrorCodes.SOCKET_NOT_CONNECTED;
@@ -212,8 +215,11 @@ namespace Crestron.SimplSharp.CrestronSockets
 
         public SocketErrorCodes SendData(byte[] dataToSend, int lengthToSend)
         {
+            Socket socket = _socket;
+            if (null == socket)
+                return SocketErrorCodes.SOCKET_NOT_CONNECTED;
             try {
-                _socket.SendTo(dataToSend, 0, lengthToSend, SocketFlags.None, _remote);
+                socket.SendTo(dataToSend, 0, lengthToSend, SocketFlags.None, _remote);
                 return SocketErrorCodes.SOCKET_OK;
             } catch (Exception) {
                 return SocketErrorCodes.SOCKET_NOT_CONNECTED;
