@@ -246,7 +246,9 @@ namespace J_Tests
 
             String longText = new String('x', 200);
             foreach (String text in new String[] { "hello", longText }) {
-                client.SendData(Bytes(text));
+                byte[] data = Bytes(text);
+                client.SendData(data);
+                Assert.Equal(text, Text(data));
                 Assert.Equal(text, Next(serverSaw));
                 Assert.Equal("echo " + text, Text(Next(received)));
             }
@@ -258,6 +260,24 @@ namespace J_Tests
 
             client.SendData(Bytes("close"));
             Assert.Equal(J_Socket.J_SocketStatus.DISCONNECTED, Next(statuses));
+            server.Stop();
+        }
+
+        [Fact]
+        public void WebSocketKeepsAFrameThatCameWithTheUpgradeAnswer()
+        {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            Task<Socket> accepted = server.AcceptSocketAsync();
+            Listen(new J_WebSocket()).ConnectTo("127.0.0.1", ((IPEndPoint)server.LocalEndpoint).Port, "/chat");
+            Assert.True(accepted.Wait(Timeout));
+            Socket peer = accepted.Result;
+            peer.ReceiveTimeout = Timeout;
+            peer.Receive(new byte[1024]);
+            peer.Send(Encoding.Latin1.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n\r\n\u0081\u0005hello"));
+            Assert.Equal(J_Socket.J_SocketStatus.CONNECTED, Next(statuses));
+            Assert.Equal("hello", Text(Next(received)));
+            peer.Close();
             server.Stop();
         }
 

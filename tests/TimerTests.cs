@@ -35,6 +35,8 @@ namespace J_Tests
         {
             J_Timer timer = CountingTimer();
             timer.CreateTimerWithRepeat(10, 10);
+            // a restart replaces the running timer, so one Stop stops it
+            timer.CreateTimerWithRepeat(10, 10);
             for (int i = 0; i < 3; i++)
                 Assert.True(firings.Wait(10000));
             timer.Stop();

@@ -67,6 +67,8 @@ namespace J_Timers
 
             _StartDelay = time;
             _Repeat = repeat;
+            if (null != JanusTimer)
+                JanusTimer.Dispose();
             if (0 == _Repeat)
             {
                 myDebugger.PrintLine("Creating timer with delay of: " + time + "ms");

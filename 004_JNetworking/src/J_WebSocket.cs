@@ -105,6 +105,9 @@ namespace J_Networking
                     tcpClient.DataTX += this.TX;
 
                     Raise_SocketStatusChange(this, J_SocketStatus.CONNECTED);
+                    // frame bytes that came in the same read as the end of the answer
+                    int frameStart = pre_negotiated_buffer.IndexOf("\r\n\r\n") + 4 - (pre_negotiated_buffer.Length - theData.Length);
+                    if (frameStart < theData.Length) RX(this, theData.Skip(frameStart).ToArray());
                 } else {
                     Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
                 }
@@ -156,6 +159,7 @@ namespace J_Networking
 			for (int i = 0; i < 4; i++) {
 				mask[i] = (byte)r.Next(0, 256);
 			}
+			theData = (byte[])theData.Clone();	// mask a copy, so the caller's array stays as it was
 			for (int i=0; i !=theData.Length; i+= 1) {
 				theData[i] = (byte)(theData[i] ^ mask[(i % 4)]);
 			}
