@@ -21,7 +21,7 @@ namespace J_SerialPort_NS
         /// <summary>
         /// Create Logging Channel.
         /// </summary>
-        J_Debug.J_Debugger.J_DebugSystem _debug = J_Debug.J_Debugger.CreateSubSystem("J_SerialPort");
+        J_Debug.J_Debugger.J_DebugSystem _debug = J_Debug.J_Debugger.CreateSubSystem(SUBSYSTEM_NAME);
         
         public void SendSerialMessage(SimplSharpString msg)
         {

@@ -41,7 +41,7 @@ namespace J_SerialPort_NS
         /// <summary>
         /// Create Logging Channel.
         /// </summary>
-        J_Debug.J_Debugger.J_DebugSystem _debug = J_Debug.J_Debugger.CreateSubSystem("J_SerialPort");
+        J_Debug.J_Debugger.J_DebugSystem _debug = J_Debug.J_Debugger.CreateSubSystem(SUBSYSTEM_NAME);
 
         /// <summary>
         /// Guards subscription to the DataRX event.

@@ -7,7 +7,7 @@ namespace J_Timers
 	public class J_Timer
 	{
         public const string DebugSystem = "J_Timer";
-        private J_Debug.J_Debugger.J_DebugSystem myDebugger = J_Debug.J_Debugger.CreateSubSystem("J_Timer");
+        private J_Debug.J_Debugger.J_DebugSystem myDebugger = J_Debug.J_Debugger.CreateSubSystem(DebugSystem);
         private CTimer JanusTimer;
         private J_TimerCallback _Callback;
 
