@@ -26,9 +26,7 @@ namespace J_SerialPort_NS
         public void SendSerialMessage(SimplSharpString msg)
         {
             Byte[] _msg = Encoding.Default.GetBytes(msg.ToString());
-            string debugMessage = "Serial send: ";
-            debugMessage += BitConverter.ToString(_msg);
-            _debug.PrintLine(debugMessage);
+            _debug.PrintLine("Serial send: " + BitConverter.ToString(_msg));
 
             if (SerialTxDelegate == null)
             {

@@ -65,7 +65,7 @@ namespace J_SerialPort_NS
         {
             if (_DataRX != null)
             {
-                byte[] rxBytesRaw = Encoding.Default.GetBytes(rx.ToString());
+                byte[] rxBytesRaw = Encoding.Default.GetBytes(rx);
 
                 _DataRX(this, rxBytesRaw);
             }
