@@ -150,7 +150,7 @@ namespace J_Networking
 				dataLength = new byte[3];
 				dataLength[0] = (0x80 | 126);
 				dataLength[1] = (byte)(theData.Length >> 8);
-				dataLength[2] = (byte)(theData.Length & ((2 << 8) - 1));
+				dataLength[2] = (byte)(theData.Length & 0xFF);
 			} else {
 				return new byte[0];
 			}
