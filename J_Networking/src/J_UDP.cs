@@ -58,9 +58,6 @@ namespace J_Networking
             }
         }
         
-private void SetLocalEndPoint()
-{
-}        
         public override void ConnectTo(string host, int port, int bufferSize)
         {
         	myDebugger.PrintLine("Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
