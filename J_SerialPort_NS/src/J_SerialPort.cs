@@ -14,7 +14,7 @@ namespace J_SerialPort_NS
         /// </summary>
         private object                  J_SerialPortRXEventHandler_Lock = new object();
 
-        public delegate void J_SerialPortRXEventHandler(J_SerialPort j_Socket, Byte[] theData);
+        public delegate void J_SerialPortRXEventHandler(J_SerialPort j_SerialPort, Byte[] theData);
 
         public StringParamDelegate SerialTxDelegate { get; set; }
 

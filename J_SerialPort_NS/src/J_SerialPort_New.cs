@@ -11,7 +11,7 @@ namespace J_SerialPort_NS
         /// <summary>
         /// J_SerialPortRXEventHandler event is raised when serial data is received by the SIMPL+ module, see _DataRx
         /// </summary>
-        public delegate void J_SerialPortRXEventHandler(J_SerialPort_New j_Socket, Byte[] theData);
+        public delegate void J_SerialPortRXEventHandler(J_SerialPort_New j_SerialPort, Byte[] theData);
 
         public event J_SerialPortRXEventHandler DataRX
         {
