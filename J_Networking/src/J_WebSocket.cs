@@ -20,7 +20,6 @@ namespace J_Networking
 
         private byte[] RXBuffer = null;
         private byte[] secondaryBuffer = null;
-        private byte[] fullyParsedData = null;
         private int posInBuffer = 0;
         private int posInSecondaryBuffer = 0;
 
@@ -180,7 +179,6 @@ namespace J_Networking
 
 			return buffer;
 		}
-		private byte[] headerBytes = new byte[36];
 		private void AddDataToSecondBuffer() {
 			byte[] fullyParsedData = new byte[0];
 			bool maskPresent = false;
@@ -295,7 +293,6 @@ namespace J_Networking
 				}
 				if (0 != fullyParsedData.Length) {
 					Raise_RX(this, fullyParsedData);
-					this.fullyParsedData = new byte[0];
 				}
 				fullyParsedData = new byte[0];
 			} while(haveMoreData);
